@@ -10,7 +10,7 @@ public sealed class ConnectTests
     {
         using var host = new Host(Host.SampleWorld());
 
-        var answer = await host.AskAsync("connect", new JsonObject { ["peripheralId"] = Host.Address });
+        var answer = await host.ConnectAsync();
         Assert.Equal("""{"maxWriteLength":244}""", answer["result"]!.ToJsonString());
 
         var again = await host.AskAsync("connect", new JsonObject { ["peripheralId"] = "AABBCCDDEEFF" });
@@ -27,7 +27,7 @@ public sealed class ConnectTests
         Host.Notebook(world)["maxPduSize"] = 21;
         using var host = new Host(world);
 
-        var answer = await host.AskAsync("connect", new JsonObject { ["peripheralId"] = Host.Address });
+        var answer = await host.ConnectAsync();
         Assert.Equal(20, answer["result"]!["maxWriteLength"]!.GetValue<int>());
     }
 

@@ -70,6 +70,8 @@ internal sealed class Host : IDisposable
 
     public async Task<JsonObject> AskAsync(string cmd, JsonObject? parameters = null) => await AnswerAsync(Send(cmd, parameters));
 
+    public Task<JsonObject> ConnectAsync() => AskAsync("connect", new JsonObject { ["peripheralId"] = Address });
+
     public Task<JsonObject> AnswerAsync(string id) => WaitForAsync(line => line["id"]?.GetValue<string>() == id);
 
     public Task<JsonObject> EventAsync(string name) => WaitForAsync(line => line["event"]?.GetValue<string>() == name);

@@ -1,4 +1,3 @@
-using System.Text.Json.Nodes;
 using Xunit;
 
 namespace Tallera.HuionBle.Tests;
@@ -9,7 +8,7 @@ public sealed class IdentityTests
     public async Task ReadIdentity_reads_system_id_manufacturer_and_battery()
     {
         using var host = new Host(Host.SampleWorld());
-        await host.AskAsync("connect", new JsonObject { ["peripheralId"] = Host.Address });
+        await host.ConnectAsync();
 
         var answer = await host.AskAsync("readIdentity");
         Assert.Equal(
@@ -25,7 +24,7 @@ public sealed class IdentityTests
         services[1]!["characteristics"]!.AsArray().RemoveAt(0); // no System ID
         services.RemoveAt(2); // no Battery service
         using var host = new Host(world);
-        await host.AskAsync("connect", new JsonObject { ["peripheralId"] = Host.Address });
+        await host.ConnectAsync();
 
         var result = (await host.AskAsync("readIdentity"))["result"]!;
         Assert.Null(result["systemId"]);

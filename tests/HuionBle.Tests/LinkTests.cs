@@ -9,7 +9,7 @@ public sealed class LinkTests
     public async Task Disconnect_lets_go_of_the_notebook()
     {
         using var host = new Host(Host.SampleWorld());
-        await host.AskAsync("connect", new JsonObject { ["peripheralId"] = Host.Address });
+        await host.ConnectAsync();
 
         Assert.Equal("{}", (await host.AskAsync("disconnect"))["result"]!.ToJsonString());
         Assert.Equal("notConnected", Host.Code(await host.AskAsync("write", new JsonObject { ["hex"] = "cd01" })));
@@ -21,7 +21,7 @@ public sealed class LinkTests
         var world = Host.SampleWorld();
         Host.Notebook(world)["outOfReachAfterMs"] = 300;
         using var host = new Host(world);
-        await host.AskAsync("connect", new JsonObject { ["peripheralId"] = Host.Address });
+        await host.ConnectAsync();
 
         await host.EventAsync("disconnected");
         Assert.Equal("notConnected", Host.Code(await host.AskAsync("write", new JsonObject { ["hex"] = "cd01" })));
@@ -32,7 +32,7 @@ public sealed class LinkTests
     public async Task Closing_stdin_while_connected_lets_go_and_exits_0()
     {
         using var host = new Host(Host.SampleWorld());
-        await host.AskAsync("connect", new JsonObject { ["peripheralId"] = Host.Address });
+        await host.ConnectAsync();
 
         Assert.Equal(0, await host.CloseAsync());
         // The notebook confirmed the disconnect, so shutdown did not wait it out.

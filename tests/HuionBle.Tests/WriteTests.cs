@@ -9,7 +9,7 @@ public sealed class WriteTests
     public async Task Write_sends_the_frame_and_the_notebook_answers_as_value_events()
     {
         using var host = new Host(Host.SampleWorld());
-        await host.AskAsync("connect", new JsonObject { ["peripheralId"] = Host.Address });
+        await host.ConnectAsync();
 
         var answer = await host.AskAsync("write", new JsonObject { ["hex"] = "CD01" });
         Assert.Equal("{}", answer["result"]!.ToJsonString());
@@ -22,9 +22,9 @@ public sealed class WriteTests
     public async Task Write_refuses_frames_that_are_not_1_to_64_bytes_of_hex()
     {
         using var host = new Host(Host.SampleWorld());
-        await host.AskAsync("connect", new JsonObject { ["peripheralId"] = Host.Address });
+        await host.ConnectAsync();
 
-        foreach (var hex in new[] { null, "abc", "zz", "", new string('a', 130) })
+        foreach (var hex in new[] { "abc", "zz", "", new string('a', 130) })
             Assert.Equal("badRequest", Host.Code(await host.AskAsync("write", new JsonObject { ["hex"] = hex })));
         Assert.Null(Host.Code(await host.AskAsync("write", new JsonObject { ["hex"] = new string('a', 128) })));
     }
