@@ -72,8 +72,11 @@ internal sealed class Bridge
         {
             link = _link;
             _link = null;
-            _find?.Cancellation.Cancel();
-            _connect?.Cancellation.Cancel();
+            // Claimed before they are cancelled, so a find or connect called off here does not answer.
+            if (_find?.TryClaim() == true)
+                _find.Cancellation.Cancel();
+            if (_connect?.TryClaim() == true)
+                _connect.Cancellation.Cancel();
         }
         // Dispose without an answer; a `connect` racing this finds its own link already taken.
         if (link is not null)

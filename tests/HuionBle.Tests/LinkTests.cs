@@ -38,4 +38,17 @@ public sealed class LinkTests
         // The notebook confirmed the disconnect, so shutdown did not wait it out.
         Assert.DoesNotContain("still up", await host.Stderr);
     }
+
+    [Fact]
+    public async Task Closing_stdin_calls_off_a_waiting_find_without_an_answer()
+    {
+        var world = Host.SampleWorld();
+        world["devices"] = new JsonArray();
+        using var host = new Host(world);
+        host.Send("find", new JsonObject { ["timeoutMs"] = 30000 });
+        await host.AskAsync("state");
+
+        Assert.Equal(0, await host.CloseAsync());
+        Assert.Null(await host.NextAsync());
+    }
 }
