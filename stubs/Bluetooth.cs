@@ -70,8 +70,7 @@ public sealed class BluetoothLEDevice : IDisposable
     public ulong BluetoothAddress => _peripheral.Address;
     public string Name => _peripheral.Name;
     public BluetoothDeviceId BluetoothDeviceId { get; }
-    public BluetoothConnectionStatus ConnectionStatus =>
-        _peripheral.IsConnected ? BluetoothConnectionStatus.Connected : BluetoothConnectionStatus.Disconnected;
+    public BluetoothConnectionStatus ConnectionStatus => _peripheral.ConnectionStatus;
 
     public event TypedEventHandler<BluetoothLEDevice, object>? ConnectionStatusChanged;
 

@@ -21,8 +21,7 @@ public sealed class DeviceInformation
     public static IAsyncOperation<IReadOnlyList<DeviceInformation>> FindAllAsync(string selector) =>
         new AsyncOperation<IReadOnlyList<DeviceInformation>>(
             (World.Current?.Devices ?? [])
-                .Where(device => device.InReach && selector == BluetoothLEDevice.GetDeviceSelectorFromConnectionStatus(
-                    device.IsConnected ? BluetoothConnectionStatus.Connected : BluetoothConnectionStatus.Disconnected))
+                .Where(device => device.InReach && selector == BluetoothLEDevice.GetDeviceSelectorFromConnectionStatus(device.ConnectionStatus))
                 .Select(device => new DeviceInformation(device.Id, device.Name))
                 .ToList());
 }

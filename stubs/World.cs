@@ -94,6 +94,9 @@ internal sealed class Peripheral
         get { lock (_lock) return IsUp; }
     }
 
+    public BluetoothConnectionStatus ConnectionStatus =>
+        IsConnected ? BluetoothConnectionStatus.Connected : BluetoothConnectionStatus.Disconnected;
+
     private bool IsUp => !_gone && (HeldBySystem || _holders.Count > 0);
 
     public void Open(BluetoothLEDevice handle)
