@@ -78,7 +78,8 @@ internal sealed class Bridge
             if (_connect?.TryClaim() == true)
                 _connect.Cancellation.Cancel();
         }
-        // Dispose without an answer; a `connect` racing this finds its own link already taken.
+        // Dispose without an answer; a `connect` racing this finds its request claimed and closes its
+        // own link.
         if (link is not null)
             await link.DisposeAsync();
     }
