@@ -124,8 +124,8 @@ internal sealed class Link : IAsyncDisposable
             return;
 
         // Any characteristic other than the data one is reported as the command channel.
-        var service = sender.Uuid == Uuids.Data ? "ffe1" : "ffe2";
-        _bridge.OnValue( this, service, Bytes.From( args.CharacteristicValue ) );
+        var characteristic = sender.Uuid == Uuids.Data ? "ffe1" : "ffe2";
+        _bridge.OnValue( this, characteristic, Bytes.From( args.CharacteristicValue ) );
     }
 
     private void OnConnectionStatusChanged( BluetoothLEDevice sender, object args )
