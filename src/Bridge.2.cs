@@ -473,7 +473,7 @@ internal sealed class Bridge
         await Task.WhenAll(systemId, manufacturer, battery);
 
         // A missing or empty value becomes null in the answer rather than failing the command.
-        string? peripheralId = systemId.Result is { Length: > 0 } id6 ? Bytes.ToHex(id6) : null;
+        string? systemIdHex = systemId.Result is { Length: > 0 } raw ? Bytes.ToHex(raw) : null;
         string? made = manufacturer.Result is { } m ? System.Text.Encoding.UTF8.GetString(m).TrimEnd('\0') : null;
         // The first byte is the level as sent, 0–255; a missing reading gives null.
         int? level = battery.Result is { Length: > 0 } b ? b[0] : null;
@@ -482,7 +482,7 @@ internal sealed class Bridge
         {
             ["peripheralId"] = FormatAddress(link.Address),
             ["name"] = string.IsNullOrEmpty(link.Device.Name) ? "Huion Note" : link.Device.Name,
-            ["systemId"] = peripheralId,
+            ["systemId"] = systemIdHex,
             ["manufacturer"] = made,
             ["battery"] = level,
         });
