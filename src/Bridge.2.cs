@@ -10,7 +10,7 @@ namespace Tallera.HuionBle;
 internal sealed class Bridge
 {
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(15);
-    private static readonly TimeSpan StateTimeout = TimeSpan.FromSeconds(5); // EnumerateAsync can hang
+    private static readonly TimeSpan StateTimeout = TimeSpan.FromSeconds(5); // the adapter query can hang
     private static readonly TimeSpan ReadTimeout = TimeSpan.FromSeconds(4); // one per characteristic, in parallel
 
     // The notebook advertises itself as "Huion Note".
@@ -347,7 +347,7 @@ internal sealed class Bridge
         var link = new Link(this, address, device);
         // Set before the first await that can fail, so a disconnect or an early notification finds
         // this link while it is still opening.
-        request.Opening = link; // reachable by a `disconnect` while the awaits below are still running
+        request.Opening = link;
 
         try
         {
@@ -376,7 +376,7 @@ internal sealed class Bridge
             link.Session.MaxPduSizeChanged += (session, _) => Output.Log($"huion-ble: MaxPduSize is now {session.MaxPduSize}");
             // Subscribing to ValueChanged before the notify descriptor is written lets no packet
             // slip past.
-            link.Subscribe(); // before the descriptor goes live: a packet can arrive during it
+            link.Subscribe();
 
             var written = await link.Data.WriteClientCharacteristicConfigurationDescriptorWithResultAsync(
                 GattClientCharacteristicConfigurationDescriptorValue.Notify).AsTask(token);
